@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -78,6 +79,26 @@ namespace PelraRel
         public static Config Laad()
         {
             var c = new Config();
+            // Ontwikkelaars: een optioneel dev.json met de namen van de publieke velden als sleutels.
+            try
+            {
+                foreach (var kv in new System.Web.Script.Serialization.JavaScriptSerializer()
+                    .Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(Data("dev.json"))))
+                {
+                    var veld = typeof(Config).GetField(kv.Key);
+                    var lijst = kv.Value as System.Collections.ArrayList;
+                    if (veld == null) continue;
+                    if (lijst != null) veld.SetValue(c, lijst.Cast<object>().Select(Convert.ToString).ToList());
+                    else if (veld.FieldType == typeof(System.Drawing.Size))
+                    {
+                        var d = Convert.ToString(kv.Value).Split('x');
+                        veld.SetValue(c, new System.Drawing.Size(int.Parse(d[0]), int.Parse(d[1])));
+                    }
+                    else veld.SetValue(c, Convert.ChangeType(kv.Value, veld.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+                }
+            }
+            catch (FileNotFoundException) { }
+            catch (Exception e) { Log.Schrijf("dev.json: " + e.GetType().Name + " " + e.Message); }
             using (var r = typeof(Config).Assembly.GetManifestResourceStream("blokjes_publiek.txt"))
                 if (r != null) using (var sr = new StreamReader(r)) c.BlokjesPubliek = sr.ReadToEnd().Trim();
             using (var r = typeof(Config).Assembly.GetManifestResourceStream("launcher_publiek.txt"))

@@ -1,5 +1,5 @@
 // Stand-in, voor tests en lokaal draaien, voor de accountdienst, de publieke API en de downloadsite
-// die de launcher aanroept; niet de echte diensten. Zie /work/shared/PROTOCOL.md.
+// die de launcher aanroept; niet de echte diensten. Zie ../shared/PROTOCOL.md.
 // Dit deel: de accountdienst (OAuth met PKCE, /api/v1/...), met zijn toestand in het geheugen.
 using System;
 using System.Collections;

@@ -1,5 +1,5 @@
 // Stand-in, voor tests en lokaal draaien, voor de accountdienst, de publieke API en de downloadsite
-// die de launcher aanroept; niet de echte diensten. Zie /work/shared/PROTOCOL.md.
+// die de launcher aanroept; niet de echte diensten. Zie ../shared/PROTOCOL.md.
 // Dit deel: het programma. mono StandIn.exe --port N --data MAP draait tot het gestopt wordt.
 using System;
 using System.Threading;

@@ -252,8 +252,8 @@ namespace PelraRel
                 catch (Exception e) { Log.Schrijf("bijwerken: oud bestand " + p + " niet weg: " + e.GetType().Name); }
             }
             // Als laatste: de lijst van wat er nu staat.
-            SchrijfJson(Path.Combine(root, Geinstalleerd), new Dictionary<string, object> { { "versie", w.Key },
-                { "bestanden", w.Value.Select(b => new Dictionary<string, object> { { "p", b.P }, { "s", b.S }, { "h", b.H } }).ToList() } });
+            WindowDisplay.Accept(Path.Combine(root, Geinstalleerd), json.Serialize(new Dictionary<string, object> { { "versie", w.Key },
+                { "bestanden", w.Value.Select(b => new Dictionary<string, object> { { "p", b.P }, { "s", b.S }, { "h", b.H } }).ToList() } }));
             Ruim(root);
         }
 
@@ -441,20 +441,9 @@ namespace PelraRel
                 if (m["schema"] as string != "obvetro.blokjes.v1" || v == null || !Regex.IsMatch(v, @"^[0-9A-Za-z._-]{1,40}$")
                     || Convert.ToInt64(m["t"]) <= 0) return null;
                 var lijst = ((System.Collections.ArrayList)m["bestanden"]).Cast<Dictionary<string, object>>().ToList();
-                if (lijst.Count == 0) return null;
-                var uit = new List<Blok>();
-                foreach (var b in lijst)
-                {
-                    string p = b["p"] as string, h = b["h"] as string;
-                    long s = Convert.ToInt64(b["s"]);
-                    // Dezelfde regels als de launcherwijzer: alles blijft binnen de spelmap.
-                    if (String.IsNullOrEmpty(p) || p.Length > 200 || p.Contains("..") || p.StartsWith("/")
-                        || p.Contains(":") || p.Contains("\\") || !Regex.IsMatch(p, @"^[A-Za-z0-9 ._/-]+$")
-                        || !Regex.IsMatch(h ?? "", "^[0-9a-f]{64}$") || s < 0)
-                        return null;
-                    uit.Add(new Blok { P = p, S = s, H = h });
-                }
-                bestanden = uit;
+                // Dezelfde regels als de launcherwijzer: alles blijft binnen de spelmap.
+                if (lijst.Count == 0 || !lijst.All(Zelfupdate.GeldigBestand)) return null;
+                bestanden = lijst.Select(b => new Blok { P = (string)b["p"], S = Convert.ToInt64(b["s"]), H = (string)b["h"] }).ToList();
                 return v;
             }
             catch (Exception) { return null; }
@@ -502,16 +491,8 @@ namespace PelraRel
 
         private void SchrijfBezig(string root, string v, HashSet<string> gehaald)
         {
-            SchrijfJson(Path.Combine(root, BezigJson), new Dictionary<string, object> { { "versie", v }, { "klaar", gehaald.ToList() } });
-        }
-
-        private void SchrijfJson(string pad, object inhoud)
-        {
-            // Eerst naast het doel, dan erover: nooit een half geschreven bestand.
-            string tmp = pad + ".tmp";
-            File.WriteAllText(tmp, json.Serialize(inhoud));
-            if (File.Exists(pad)) File.Delete(pad);
-            File.Move(tmp, pad);
+            // Via een tijdelijk bestand: nooit een half geschreven bestand.
+            WindowDisplay.Accept(Path.Combine(root, BezigJson), json.Serialize(new Dictionary<string, object> { { "versie", v }, { "klaar", gehaald.ToList() } }));
         }
 
         private static void Ruim(string root)

@@ -170,20 +170,23 @@ namespace PelraRel
                     .Cast<Dictionary<string, object>>().ToList();
                 // An empty list or more than 2000 entries rejects the whole pointer.
                 if (t <= 0 || bestanden.Count == 0 || bestanden.Count > 2000) return null;
-                foreach (var b in bestanden)
-                {
-                    string p = b["p"] as string;
-                    // Paths must be relative with forward slashes and contain no "..", drive colon
-                    // or backslash, so every entry lands inside the download map.
-                    if (String.IsNullOrEmpty(p) || p.Length > 200 || p.Contains("..")
-                        || p.StartsWith("/") || p.Contains(":") || p.Contains("\\")
-                        || !Regex.IsMatch(p, @"^[A-Za-z0-9 ._/-]+$")
-                        || !Regex.IsMatch(b["h"] as string ?? "", "^[0-9a-f]{64}$")
-                        || Convert.ToInt64(b["s"]) < 0) return null;
-                }
+                if (!bestanden.All(GeldigBestand)) return null;
                 return versie;
             }
             catch (Exception) { return null; }
+        }
+
+        /// <summary>Een regel van een wijzer; de spelwijzer van de Updater volgt dezelfde regels.</summary>
+        internal static bool GeldigBestand(Dictionary<string, object> b)
+        {
+            string p = b["p"] as string;
+            // Paths must be relative with forward slashes and contain no "..", drive colon
+            // or backslash, so every entry lands inside the download map.
+            return !(String.IsNullOrEmpty(p) || p.Length > 200 || p.Contains("..")
+                || p.StartsWith("/") || p.Contains(":") || p.Contains("\\")
+                || !Regex.IsMatch(p, @"^[A-Za-z0-9 ._/-]+$")
+                || !Regex.IsMatch(b["h"] as string ?? "", "^[0-9a-f]{64}$")
+                || Convert.ToInt64(b["s"]) < 0);
         }
 
         private static string Hex(byte[] data)

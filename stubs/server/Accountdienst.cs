@@ -27,6 +27,8 @@ namespace StandIn
         readonly Dictionary<string, Vernieuwing> vernieuwing = new Dictionary<string, Vernieuwing>(StringComparer.Ordinal);
         readonly List<Held> helden = new List<Held>();
         readonly Dictionary<string, KeyValuePair<int, object>> aanmaakSleutels = new Dictionary<string, KeyValuePair<int, object>>(StringComparer.Ordinal);
+        // Per account-id het account zoals het zich het laatst aanmeldde; /me valt erop terug.
+        readonly Dictionary<string, Account> aangemeld = new Dictionary<string, Account>(StringComparer.Ordinal);
 
         sealed class Familie { public string AccountId; public bool Ingetrokken; }
         sealed class Code { public string Challenge, Redirect, ClientId, AccountId; public DateTime Tot; public bool Gebruikt; public Familie Uitgegeven; }
@@ -94,9 +96,12 @@ namespace StandIn
                 string code = Willekeurig(32), client;
                 q.TryGetValue("client_id", out client);
                 lock (slot)
+                {
                     codes[code] = new Code {
                         Challenge = q["code_challenge"], Redirect = redirect, ClientId = client ?? "",
                         AccountId = account.Id, Tot = DateTime.UtcNow + CodeDuur };
+                    aangemeld[account.Id] = account;
+                }
                 doel += "code=" + Uri.EscapeDataString(code);
             }
             if (state != null) doel += "&state=" + Uri.EscapeDataString(state);
@@ -215,8 +220,11 @@ namespace StandIn
 
         void Me(HttpListenerContext ctx)
         {
-            if (Drager(ctx) == null) return;
+            string id = Drager(ctx);
+            if (id == null) return;
+            // Het account achter de token: zoals account.json het nu noemt, of anders zoals het zich aanmeldde.
             var a = LeesAccount();
+            if (a.Id != id) lock (slot) a = aangemeld[id];
             StuurJson(ctx, 200, new Dictionary<string, object> { { "email", a.Email }, { "account_id", a.Id }, { "realms", a.Realms } });
         }
 

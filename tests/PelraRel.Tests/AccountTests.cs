@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -36,6 +37,12 @@ namespace PelraRel.Tests
                 Assert.Equal(3, opnieuw.Items.Length);   // primary, eerste, tweede
                 Assert.True(opnieuw.Select(eerste.Profile));
                 Assert.Equal("speler@example.test", opnieuw.Selected.Email);
+
+                // Een nieuwe start hervat beide, elk met het account achter zijn eigen token.
+                var beide = new AccountProfiles(cfg);
+                await beide.RestoreAsync();
+                Assert.Equal(new[] { "speler@example.test", "tweede@example.test" },
+                    beide.Items.Where(a => a.Aangemeld).Select(a => a.Email));
 
                 await opnieuw.Selected.AfmeldenAsync();
                 Assert.False(opnieuw.Selected.Aangemeld);

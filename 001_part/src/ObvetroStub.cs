@@ -48,8 +48,9 @@ internal static class ObvetroStub
             }
             try
             {
-                // Each argument is quoted with its own quotes removed, so spaces survive.
-                Process.Start(new ProcessStartInfo(Path.Combine(map, "PelraRel.exe"), String.Join(" ", args.Select(a => "\"" + a.Replace("\"", "") + "\"")))
+                // Each argument is quoted with its own quotes removed, so spaces survive; trailing
+                // backslashes are doubled, so they do not escape the closing quote.
+                Process.Start(new ProcessStartInfo(Path.Combine(map, "PelraRel.exe"), String.Join(" ", args.Select(a => "\"" + Regex.Replace(a.Replace("\"", ""), @"\\+$", "$0$0") + "\"")))
                 {
                     UseShellExecute = false,
                     WorkingDirectory = map

@@ -19,10 +19,10 @@ namespace PelraRel.Tests
             return map;
         }
 
-        static string Start(string root, string gestart)
+        static string Start(string root, string gestart, string argumenten = "--systeemvak")
         {
             File.Delete(gestart);
-            var psi = new ProcessStartInfo(Path.Combine(root, "Obvetro 4.exe"), "--systeemvak") { UseShellExecute = false };
+            var psi = new ProcessStartInfo(Path.Combine(root, "Obvetro 4.exe"), argumenten) { UseShellExecute = false };
             psi.EnvironmentVariables["OBVETRO_STUB_MUTEX"] = "Local\\StubTest" + Guid.NewGuid().ToString("N");
             using (var p = Process.Start(psi)) Assert.True(p.WaitForExit(60000));
             for (var t = 0; t < 300 && !File.Exists(gestart); t++) Thread.Sleep(100);
@@ -37,7 +37,7 @@ namespace PelraRel.Tests
             var bron = Path.Combine(root, "spel.cs");
             File.WriteAllText(bron, "class P { static void Main(string[] a) { System.IO.File.WriteAllText(System.IO.Path.Combine("
                 + "System.IO.Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\\\')), \"gestart.txt\"),"
-                + " System.IO.Path.GetFileName(System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\\\')) + \" \" + string.Join(\" \", a)); } }");
+                + " System.IO.Path.GetFileName(System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\\\')) + \" \" + string.Join(\"|\", a)); } }");
             var exe = Path.Combine(root, "spel.exe");
             var uit = new CSharpCodeProvider().CompileAssemblyFromFile(new CompilerParameters { OutputAssembly = exe, GenerateExecutable = true }, bron);
             Assert.False(uit.Errors.HasErrors);
@@ -53,6 +53,8 @@ namespace PelraRel.Tests
             Assert.Equal("app-20260101-120000 --systeemvak", Start(root, gestart));
             Assert.Equal("2", File.ReadAllText(Path.Combine(nieuw, ".pogingen")));
             Assert.Equal("1", File.ReadAllText(Path.Combine(oud, ".pogingen")));
+            // Een map met een backslash aan het eind blijft een eigen argument.
+            Assert.Equal("app-20260101-120000 C:\\map\\|--systeemvak", Start(root, gestart, "\"C:\\map\\\\\" --systeemvak"));
         }
     }
 }

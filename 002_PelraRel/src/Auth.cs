@@ -27,7 +27,7 @@ sealed class Auth {
     readonly JavaScriptSerializer json = new JavaScriptSerializer();
     static readonly byte[] Entropie = Encoding.UTF8.GetBytes("PelraRel.v1");
     public List<string> Realms = new List<string> { "alpha" };
-    // whether /api/v1/me has answered at least once; callers must not act
+    // whether /api/v1/me has answered since sign-in; callers must not act
     // on an empty Realms list before then (the alpha-only default would
     // otherwise look final and let the game start with the wrong vault).
     public bool RealmsBekend;
@@ -470,6 +470,8 @@ sealed class Auth {
         string rt = refresh;
         refresh = access = null;
         Email = null;
+        Realms = new List<string> { "alpha" };
+        RealmsBekend = false;
         // Local state is cleared and the file deleted before the network revoke. Offline sign-out
         // still takes effect.
         BewaarRefresh();
@@ -629,8 +631,12 @@ sealed class Auth {
             httpGroot = new HttpClient { Timeout = TimeSpan.FromMinutes(4) };
             httpGroot.DefaultRequestHeaders.UserAgent.ParseAdd("PelraRel/1.0");
         }
+        // As in ApiAsync: a sign-out or adoption during the chain ends it with 401.
+        int mijnTijdperk = Volatile.Read(ref tijdperk);
         for (int poging = 0; poging < 2; poging++) {
             var u = await VerversAsync();
+            if (mijnTijdperk != Volatile.Read(ref tijdperk))
+                return 401;
             if (u != Uitslag.Ok)
                 return u == Uitslag.Geweigerd ? 401 : 503;
             try {

@@ -394,11 +394,12 @@ namespace PelraRel
             Log.Schrijf("spel gestart, versie " + versie);
             _ = Task.Run(() => DienPijpAsync(server, naam, proces.Id, proces.StartTime.ToFileTimeUtc(),
                 Path.GetDirectoryName(exe)));
+            var dezeStart = proces;
             _ = Task.Run(async () => {
                 // After three minutes without a connection the window is flagged, and Start turns
-                // false for a still-running game.
+                // false for a still-running game that this start began.
                 await Task.Delay(TimeSpan.FromMinutes(3));
-                if (Loopt && !Verbonden)
+                if (proces == dezeStart && Loopt && !Verbonden)
                 {
                     StartupTimedOut = true;
                     if (Veranderd != null) Veranderd();

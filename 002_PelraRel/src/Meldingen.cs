@@ -497,7 +497,7 @@ namespace PelraRel
             // This catches user folders under any drive letter, including those of other accounts,
             // not only the current profile path.
             t = Regex.Replace(t, @"(?i)([A-Z]:[\\/]Users[\\/])[^\\/\s""'<>]+", "$1<user>");
-            t = Regex.Replace(t, @"(?i)\b(access_token|refresh_token|password|passwd|credential|ticket|ObvetroTicket|Authorization)(\s*[=:]\s*""?)[^\s""&,]+", "$1$2<removed>");
+            t = Regex.Replace(t, @"(?i)\b(access_token|refresh_token|password|passwd|credential|ticket|ObvetroTicket|Authorization)(\s*[=:]\s*""?(?:(?:Bearer|Basic|Negotiate)\s+)?)[^\s""&,]+", "$1$2<removed>");
             return t;
         }
 
@@ -609,7 +609,7 @@ namespace PelraRel
                     {
                         // The name ends at "(VendorId" or at the end of the line; the adapter Id
                         // is skipped.
-                        var m = Regex.Match(regel, @"(?:Chosen D3D12 Adapter|Found D3D12 adapter \d+):?\s*(?:Id:\s*\d+\s*)?(.+?)\s*\((?:VendorId|$)");
+                        var m = Regex.Match(regel, @"(?:Chosen D3D12 Adapter|Found D3D12 adapter \d+):?\s*(?:Id:\s*\d+\s*)?(.+?)\s*(?:\(VendorId|$)");
                         if (m.Success) return m.Groups[1].Value.Trim();
                     }
                 }

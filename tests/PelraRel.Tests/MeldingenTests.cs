@@ -41,7 +41,7 @@ namespace PelraRel.Tests
 
                 // Een melding die het spel in de inbox achterliet.
                 var inbox = Directory.CreateDirectory(Path.Combine(meldingen.InboxPath, "melding1")).FullName;
-                File.WriteAllText(Path.Combine(inbox, "log.txt"), "LogGame: access_token=geheim123\n");
+                File.WriteAllText(Path.Combine(inbox, "log.txt"), "LogGame: access_token=geheim123\nLogHttp: Authorization: Bearer geheim456\n");
                 File.WriteAllText(Path.Combine(inbox, "melding.json"),
                     "{\"klaar\":true,\"tekst\":\"A wall is missing.\",\"versie\":\"1.0.0\",\"gebied\":3,\"x\":10,\"y\":-20}");
                 await meldingen.RondeAsync();
@@ -52,6 +52,7 @@ namespace PelraRel.Tests
                 Assert.Contains("\"area\":3", meta);
                 var log = File.ReadAllText(Directory.GetFiles(spel).Single(f => f.EndsWith("log.txt")));
                 Assert.Contains("access_token=<removed>", log);
+                Assert.DoesNotContain("geheim456", log);
 
                 // Een pakket dat de server weigert, gaat naar geweigerd in plaats van eindeloos opnieuw.
                 var wachtrij = Config.Data(Path.Combine("accounts", auth.Profile, "meldingen", "wachtrij", "20260101-000000-000-abcdef"));

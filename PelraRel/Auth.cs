@@ -74,7 +74,7 @@ sealed class Auth {
         BoundAccountId = boundAccountId;
         cfg = c;
         ServicePointManager.SecurityProtocol =
-            SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; // TLS 1.3 where the OS offers it
+            SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; // TLS 1.3 where the OS offers it
         // Only raises the process-wide limit, never lowers it.
         ServicePointManager.DefaultConnectionLimit =
             Math.Max(ServicePointManager.DefaultConnectionLimit, 32);

@@ -1462,7 +1462,7 @@ namespace PelraRel
                 { "apiAuto", sm6Oordeel == null ? "" : AutoDx11 ? "dx11" : "dx12" },
                 { "gpu", new Dictionary<string, object>
                     { { "name", Scherm.Videokaart }, { "vramMb", Scherm.VideoMB }, { "budgetMb", Videogeheugen.Budget(Scherm.VideoMB) },
-                      { "needMb1080", Videogeheugen.Op1080 }, { "needMbPerMp", 110 } } },
+                      { "needMb1080", Videogeheugen.Op1080 }, { "needMbPerMp", Videogeheugen.PerMegapixel } } },
                 { "installFolder", cfg.InstallDir }, { "error", updater.Fout ?? "" },
                 { "channel", cfg.Kanaal }, { "realms", auth.Realms }, { "discord", !String.IsNullOrEmpty(cfg.Discord) },
                 { "crash", crash == null ? null : new Dictionary<string, object> { { "exitCode", crash.ExitCode }, { "reason", crash.Reden }, { "gpu", crash.Gpu ?? "" }, { "character", crash.Held ?? "" }, { "account", reporters.FirstOrDefault(p => p.Value == crashReporter).Key?.BoundEmail ?? "" } } },

@@ -314,7 +314,7 @@ namespace PelraRel
                 { "kind", soort },
                 { "realm", cfg.Kanaal },
                 { "os", Os() },
-                { "launcher", "20261102-171100" },
+                { "launcher", Bouw.Versie },
                 // Het lokale tijdstip van de melding.
                 { "when", DateTime.Now.ToString("yyyy-MM-dd HH:mm") },
             };

@@ -198,7 +198,7 @@ namespace PelraRel
             var parts = (Venster == "Borderless" ? Scherm.Bureaublad() : Resolutie).Split('x');
             var cvars = new List<string>();
             // Zuinig: de laagste kwaliteit plus de zuinige cvars.
-            var niveau = zuinig ? 1 : Kwaliteit;
+            var niveau = zuinig ? ExtraVenster.ZuinigKwaliteit : Kwaliteit;
             foreach (var groep in Groepen)
             {
                 cvars.Add(string.Format("sg.{0}Quality={1}", groep, GroepNiveau(niveau, groep)));

@@ -16,8 +16,8 @@ using System.Web.Script.Serialization;
 namespace PelraRel {
 // OAuth sign-in per the account service contract: public client with PKCE,
 // loopback redirect; PKCE is the proof, so there is no handoff secret to
-// leak in the process table (audit 05). The refresh token rotates and is
-// kept DPAPI-protected per-user, separate from mirror config (audit 13).
+// leak in the process table. The refresh token rotates and is
+// kept DPAPI-protected per-user, separate from mirror config.
 sealed class Auth {
     public const string ClientId = "obvetro-launcher";
     readonly Config cfg;
@@ -40,7 +40,7 @@ sealed class Auth {
         ? Config.Data("session.dat")
         : Config.Data(Path.Combine("accounts", Profile, "session.dat"));
     // Serialises refresh: two concurrent uses of one refresh token make the
-    // server treat it as replay and revoke the whole chain (audit 13).
+    // server treat it as replay and revoke the whole chain.
     readonly SemaphoreSlim verversen = new SemaphoreSlim(1, 1);
 
     public bool Aangemeld => refresh != null;
@@ -418,7 +418,7 @@ sealed class Auth {
             return false;
         }
         // a transient outage at start-up (5xx / offline) is not a revoked
-        // account: keep the refresh token so the next start can retry (audit 13)
+        // account: keep the refresh token so the next start can retry
         if (await VerversAsync() == Uitslag.Ok)
             await HaalMeAsync();
         // This is also true after a temporary failure, because the refresh token is kept for a
@@ -430,7 +430,7 @@ sealed class Auth {
     // service rejected the refresh grant (the account is gone or revoked).
     // Tijdelijk = neither success nor rejection. Those three must not be
     // collapsed: «cannot reach the account service» is normal on a flaky
-    // line and must not end a session or trigger sign-in prompts (audit 16).
+    // line and must not end a session or trigger sign-in prompts.
     async Task<Uitslag> VerversAsync() {
         // Checked under the lock: a caller that waited here usually finds the token the previous
         // holder just refreshed and sends no second refresh.
@@ -561,7 +561,7 @@ sealed class Auth {
     public async Task<(int, Dictionary<string, object>)> ApiAsync(
     HttpMethod methode, string pad, object body = null) {
         // Captured per attempt-chain: an upload that straddles a sign-out
-        // must stop uploading as someone else's account after it (audit 16).
+        // must stop uploading as someone else's account after it.
         int mijnTijdperk = Volatile.Read(ref tijdperk);
         for (int poging = 0; poging < 2; poging++) {
             var u = await VerversAsync();
@@ -677,7 +677,7 @@ sealed class Auth {
                 object idv;
                 if (v.TryGetValue("account_id", out idv)) aid = idv as string;
                 // Only an email identifies the account; refuse a response
-                // without one (audit 13: never let unverified input key
+                // without one (never let unverified input key
                 // anything security-relevant).
                 if (string.IsNullOrEmpty(em)) { return; }
                 // Bind a profile before carrying its refresh token. An

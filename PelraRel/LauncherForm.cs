@@ -581,14 +581,13 @@ namespace PelraRel
                         Directory.Exists(Path.GetDirectoryName(cfg.InstallDir)) ? Path.GetDirectoryName(cfg.InstallDir) : null);
                 if (String.IsNullOrEmpty(gekozen)) return;   // geannuleerd
                 // Spelmap.Controleer returns a refusal message, or null with the target path in
-                // the out parameter. So target is the error text, and fout is the folder to use.
-                string target, fout;
-                target = Spelmap.Controleer(gekozen, cfg.InstallDir, out fout);
-                Log.Schrijf("map gekozen: " + gekozen + " -> " + (target == null ? fout : "geweigerd: " + target));
-                if (target != null) { Toast(target, true); return; }
+                // the out parameter.
+                string fout = Spelmap.Controleer(gekozen, cfg.InstallDir, out var doel);
+                Log.Schrijf("map gekozen: " + gekozen + " -> " + (fout == null ? doel : "geweigerd: " + fout));
+                if (fout != null) { Toast(fout, true); return; }
                 // Not awaited on purpose. kiezen is reset in finally as soon as the move has
                 // started, not when it ends.
-                VerplaatsAsync(fout);
+                VerplaatsAsync(doel);
             }
             catch (Exception e) { Log.Schrijf("map kiezen: " + e.GetType().Name + " " + e.Message); Toast("This folder can't be used. Choose another folder.", true); }
             finally { kiezen = false; }
@@ -1161,7 +1160,7 @@ namespace PelraRel
         // moment: "start" | "spelen" | "aanmelden" | "naSpel" | "klok"
         async Task<bool> HerstartNaarAsync(string versie, string moment)
         {
-            bool gl()
+            bool magHerstarten()
             {
                 // Rules: never while busy or minimised. Never while the page has a dialog or text
                 // field open, except from Play. When hidden in the tray, only at start and on the
@@ -1173,7 +1172,7 @@ namespace PelraRel
                 if (moment == "start") return !aangeraakt && (DateTime.UtcNow - gestart).TotalSeconds <= 120;
                 return moment != "klok";
             }
-            if (!gl()) { if (!paginaRustig && moment != "spelen" && moment != "klok") Log.Schrijf("zelfupdate: niet herstarten, de speler heeft een venster of tekstveld open (" + moment + ")"); return false; }
+            if (!magHerstarten()) { if (!paginaRustig && moment != "spelen" && moment != "klok") Log.Schrijf("zelfupdate: niet herstarten, de speler heeft een venster of tekstveld open (" + moment + ")"); return false; }
             string merk = Config.Data("zelfupdate-herstart.txt");
             // Hetzelfde pakket niet in een lus
             try { if (File.ReadAllText(merk).Trim() == versie) return false; } catch (Exception) { }
@@ -1181,7 +1180,7 @@ namespace PelraRel
             // A short pause shows the toast, then everything is checked again in case the player
             // acted meanwhile.
             await Task.Delay(800);
-            if (!gl()) { Log.Schrijf("zelfupdate: herstart afgebroken (de speler deed net iets)"); return false; }
+            if (!magHerstarten()) { Log.Schrijf("zelfupdate: herstart afgebroken (de speler deed net iets)"); return false; }
             // The version marker is written before the restart. A failed install then cannot
             // restart into the same version again and again.
             try { File.WriteAllText(merk, versie); }

@@ -52,11 +52,11 @@ namespace PelraRel
                 instellingen.VideoOvergedragen = d == null || !d.ContainsKey("fps") && !d.ContainsKey("vsync") ||
                     d.TryGetValue("videoHandedOver", out var v) && v is bool && (bool)v;
                 // Voor v3 stond "Tijdens spel" onder "background"; de achtergrondkeuze gaat dan naar aan.
-                object ouderDipje;
+                object versie;
                 // Before version 3 the "background" key meant "during play", so it is read into
                 // TijdensSpel and the background choice is forced on; the earlier Neem call had
                 // already read it as Achtergrond.
-                if (d != null && Convert.ToInt32(d.TryGetValue("v", out ouderDipje) ? ouderDipje : 0) < 3)
+                if (d != null && Convert.ToInt32(d.TryGetValue("v", out versie) ? versie : 0) < 3)
                 {
                     object oud;
                     instellingen.TijdensSpel = d.TryGetValue("background", out oud) && oud is bool && (bool)oud;
@@ -79,16 +79,16 @@ namespace PelraRel
         public void Neem(Dictionary<string, object> d)
         {
             if (d == null) { return; }
-            object w, min, fp, sc, vs, fx, na, li, ac;
+            object w, res, kw, fp, sc, vs, fx, na, li, ac, api;
             if (d.TryGetValue("window", out w) && new[] { "Windowed", "Borderless", "Fullscreen" }.Contains(w as string))
             {
                 Venster = (string)w;
             }
             // The window mode is read first because the allowed resolutions depend on it; a
             // resolution outside that list keeps the default.
-            if (d.TryGetValue("resolution", out min) && Resoluties(Venster).Contains(min as string))
+            if (d.TryGetValue("resolution", out res) && Resoluties(Venster).Contains(res as string))
             {
-                Resolutie = (string)min;
+                Resolutie = (string)res;
             }
             // Een resolutie die het scherm niet meer kent, valt terug op het bureaublad.
             if (Venster == "Fullscreen" && !Resoluties(Venster).Contains(Resolutie))
@@ -97,7 +97,7 @@ namespace PelraRel
             }
             // Quality is clamped to 1-4 rather than rejected, so 0 becomes 1 and 9 becomes 4; a
             // non-numeric value throws and ends loading.
-            if (d.TryGetValue("quality", out min)) { Kwaliteit = Math.Max(1, Math.Min(4, Convert.ToInt32(min))); }
+            if (d.TryGetValue("quality", out kw)) { Kwaliteit = Math.Max(1, Math.Min(4, Convert.ToInt32(kw))); }
             if (d.TryGetValue("fps", out fp))
             {
                 var v = Convert.ToInt32(fp);
@@ -124,13 +124,13 @@ namespace PelraRel
             // This key means the background choice only from version 3 on; Laad overrides it for
             // older files.
             if (d.TryGetValue("background", out ac)) { Achtergrond = ac is bool && (bool)ac; }
-            object dipje;
-            if (d.TryGetValue("duringPlay", out dipje)) { TijdensSpel = dipje is bool && (bool)dipje; }
-            object ramdips;
-            if (d.TryGetValue("withWindows", out ramdips)) { MetWindows = ramdips is bool && (bool)ramdips; }
-            if (d.TryGetValue("api", out fp) && new[] { "auto", "dx12", "dx11" }.Contains(fp as string))
+            object tijdens;
+            if (d.TryGetValue("duringPlay", out tijdens)) { TijdensSpel = tijdens is bool && (bool)tijdens; }
+            object metWin;
+            if (d.TryGetValue("withWindows", out metWin)) { MetWindows = metWin is bool && (bool)metWin; }
+            if (d.TryGetValue("api", out api) && new[] { "auto", "dx12", "dx11" }.Contains(api as string))
             {
-                Api = (string)fp;
+                Api = (string)api;
             }
             object kaart, apidatum;
             if (d.TryGetValue("apiAutoCard", out kaart) && kaart is string) { ApiAutoKaart = (string)kaart; }

@@ -143,14 +143,14 @@ namespace PelraRel
         {
             foreach (var map in Directory.GetDirectories(InboxPath))
             {
-                var meta = Path.Combine(map, "melding.json");
-                if (!File.Exists(meta))
+                var metaPad = Path.Combine(map, "melding.json");
+                if (!File.Exists(metaPad))
                 {
                     if (Oud(map, 30)) WisMap(map);
                     continue;
                 }
                 Dictionary<string, object> melding;
-                try { melding = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(meta)); }
+                try { melding = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(metaPad)); }
                 catch { if (Oud(map, 30)) WisMap(map); continue; }
 
                 // een melding die nog niet klaar is krijgt een half uur de tijd
@@ -159,7 +159,7 @@ namespace PelraRel
                 // 30 minutes; after that it is packed as it stands.
                 if (!(melding.TryGetValue("klaar", out af) && af is bool && (bool)af) && !Oud(map, 30)) continue;
 
-                var meta2 = Basis("bug", Tekst(melding, "versie"), Tekst(melding, "tekst"), "");
+                var meta = Basis("bug", Tekst(melding, "versie"), Tekst(melding, "tekst"), "");
                 // de plek van de speler in het spel
                 foreach (var veld in new[] { "gebied", "mirror", "x", "y" })
                 {
@@ -167,10 +167,10 @@ namespace PelraRel
                     // Convert.ToInt32 throws on a non-numeric value; the exception leaves
                     // InboxInpakken and is logged by RondeAsync, so the remaining inbox folders
                     // wait for the next round.
-                    if (melding.TryGetValue(veld, out waarde) && waarde != null) meta2[veld == "gebied" ? "area" : veld] = Convert.ToInt32(waarde);
+                    if (melding.TryGetValue(veld, out waarde) && waarde != null) meta[veld == "gebied" ? "area" : veld] = Convert.ToInt32(waarde);
                 }
                 object fps;
-                if (melding.TryGetValue("fps", out fps) && fps != null) meta2["fps"] = Convert.ToString(fps);
+                if (melding.TryGetValue("fps", out fps) && fps != null) meta["fps"] = Convert.ToString(fps);
                 var bestanden = new Dictionary<string, byte[]>();
                 var shot = Path.Combine(map, "shot.png");
                 var foto = Verklein(shot);
@@ -179,7 +179,7 @@ namespace PelraRel
                 // Only the last 400 lines of the game log are sent, and only after scrubbing.
                 if (File.Exists(glog)) bestanden["log"] = Encoding.UTF8.GetBytes(Schoon(Staart(glog, 400)));
 
-                Pak(meta2, bestanden);
+                Pak(meta, bestanden);
                 // The inbox folder is removed only after Pak has finished, so a failed Pak keeps
                 // the report for the next round.
                 WisMap(map);
@@ -220,7 +220,7 @@ namespace PelraRel
             // De reden uit het spellog van het net gestarte proces.
             var einde = File.Exists(spelLog ?? "") ? Staart(spelLog, 60) : "";
             var paniek = einde.Contains("Critical error");
-            var geen = einde.Contains("LogExit: Exiting."); // dan is het geen mislukte start
+            var afgesloten = einde.Contains("LogExit: Exiting."); // dan is het geen mislukte start
             var reden = Startfout.Lees(Startfout.LeesLog(spelLog), exitCode, verbonden, DateTime.Now - start);
 
             // With a crash folder present, "unknown" adds nothing, so the reason is dropped and
@@ -228,7 +228,7 @@ namespace PelraRel
             if (reden == "unknown" && map != null) reden = null; // een gewone crash, geen oorzaak gevonden
             // No crash folder, no reason, no "Critical error", and either exit code 0 or a clean
             // "LogExit" line: a normal close, and nothing is reported.
-            if (map == null && reden == null && !paniek && (exitCode == 0 || geen)) return null; // gewone sluiting
+            if (map == null && reden == null && !paniek && (exitCode == 0 || afgesloten)) return null; // gewone sluiting
             return new Crash { Map = map, ExitCode = exitCode, SpelLog = spelLog,
                                Versie = versie, Held = held, Reden = reden,
                                Gpu = reden == "gpu_sm6" ? Gpu(spelLog) : "" };
@@ -271,14 +271,14 @@ namespace PelraRel
             var bestanden = new Dictionary<string, byte[]>();
             if (c.Map != null)
             {
-                var dump = Path.Combine(c.Map, "CrashContext.runtime-xml");
+                var context = Path.Combine(c.Map, "CrashContext.runtime-xml");
                 // Context and dump files over their size limits are left out, not cut short; the
                 // rest of the report is still sent.
-                if (File.Exists(dump) && new FileInfo(dump).Length <= MaxCtx) bestanden["context"] = Encoding.UTF8.GetBytes(Schoon(File.ReadAllText(dump)));
-                var anderDmp = Directory.GetFiles(c.Map, "*.dmp").FirstOrDefault();
-                if (anderDmp != null && new FileInfo(anderDmp).Length <= MaxDump)
+                if (File.Exists(context) && new FileInfo(context).Length <= MaxCtx) bestanden["context"] = Encoding.UTF8.GetBytes(Schoon(File.ReadAllText(context)));
+                var dump = Directory.GetFiles(c.Map, "*.dmp").FirstOrDefault();
+                if (dump != null && new FileInfo(dump).Length <= MaxDump)
                 {
-                    bestanden["dump"] = SchoonDump(File.ReadAllBytes(anderDmp));
+                    bestanden["dump"] = SchoonDump(File.ReadAllBytes(dump));
                 }
             }
 
@@ -511,29 +511,29 @@ namespace PelraRel
             foreach (var veld in DumpVelden)
             {
                 var woord = veld[0];
-                var teken = veld[1].ToCharArray();
-                for (var pot = 1; pot <= 2; pot++)
+                var eindtekens = veld[1].ToCharArray();
+                for (var stap = 1; stap <= 2; stap++)
                 {
-                    // pot 1 scans ASCII, pot 2 scans UTF-16LE, where each character is followed by
+                    // stap 1 scans ASCII, stap 2 scans UTF-16LE, where each character is followed by
                     // a zero byte.
-                    for (var i = 0; i + woord.Length * pot < d.Length; i++)
+                    for (var i = 0; i + woord.Length * stap < d.Length; i++)
                     {
                         var goed = true;
                         for (var j = 0; j < woord.Length && goed; j++)
-                            goed = char.ToLowerInvariant((char)d[i + j * pot]) == woord[j] && (pot == 1 || d[i + j * pot + 1] == 0);
+                            goed = char.ToLowerInvariant((char)d[i + j * stap]) == woord[j] && (stap == 1 || d[i + j * stap + 1] == 0);
                         if (!goed) continue;
-                        var m = i + woord.Length * pot;
+                        var m = i + woord.Length * stap;
                         // At most 128 characters after a search word are overwritten. The
                         // overwrite stops at an end character or a control character, so no binary
                         // data is damaged.
-                        for (var n = 0; n < 128 && m + pot - 1 < d.Length; n++, m += pot)
+                        for (var n = 0; n < 128 && m + stap - 1 < d.Length; n++, m += stap)
                         {
-                            var teken2 = pot == 1 ? d[m] : d[m] | (d[m + 1] << 8);
-                            if (Array.IndexOf(teken, (char)teken2) >= 0 || teken2 < 32) break;
+                            var teken = stap == 1 ? d[m] : d[m] | (d[m + 1] << 8);
+                            if (Array.IndexOf(eindtekens, (char)teken) >= 0 || teken < 32) break;
                             d[m] = (byte)'x';
                             // The high byte is set to zero so the overwritten value stays valid
                             // UTF-16.
-                            if (pot == 2) d[m + 1] = 0;
+                            if (stap == 2) d[m + 1] = 0;
                         }
                     }
                 }

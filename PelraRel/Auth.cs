@@ -288,13 +288,13 @@ sealed class Auth {
         string logo = Data("assets\\logo.webp", "image/webp");
         string bg = Data("assets\\background.webp", "image/webp");
         // the gilded frame the app's own panels use
-        string marco = Data("assets\\frame-panel.webp", "image/webp");
+        string kader = Data("assets\\frame-panel.webp", "image/webp");
         // the app's own UI face (Cinzel SemiBold); without it the page
         // falls back to system serif
         string cinzel = Data("fonts\\Cinzel-SemiBold.ttf", "font/ttf");
         // All four embedded files must be present. One missing file switches the whole page to the
         // plain layout.
-        if (logo == null || bg == null || marco == null || cinzel == null)
+        if (logo == null || bg == null || kader == null || cinzel == null)
             return "<!doctype html><html lang=\"en\"><head><meta charset=\"utf-8\">"
                 + "<title>Obvetro 4</title><style>body{margin:0;min-height:100vh;display:grid;"
                 + "place-items:center;background:#0d0b10;color:#efe4cc;font:18px Georgia,serif}"
@@ -317,7 +317,7 @@ sealed class Auth {
             + "filter:drop-shadow(0 10px 26px rgba(0,0,0,.75))}"
             + ".kaart{position:relative;width:min(470px,100%);box-sizing:border-box;"
             + "padding:28px 34px 26px;text-align:center;border:12px solid transparent;"
-            + "border-image:url(" + marco + ") 128 / 34px / 0 round;"
+            + "border-image:url(" + kader + ") 128 / 34px / 0 round;"
             + "background:rgba(14,11,13,.9);background-clip:padding-box;border-radius:6px;"
             + "box-shadow:0 18px 50px rgba(0,0,0,.6)}"
             + ".teken{display:grid;place-items:center;width:52px;height:52px;margin:0 auto 12px;"

@@ -27,25 +27,25 @@ namespace PelraRel {
         static readonly Guid GenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
         const uint ActieControleer = 1, ActieSluit = 2,
                    UiGeen = 2, RevocationGeen = 0, VakBestand = 1,
-                   KeteningsFlags = 0x1000; // alleen URL's uit de cache ophalen
+                   AlleenCacheUrls = 0x1000; // alleen URL's uit de cache ophalen
 
         public static bool VanMicrosoft(string pad) {
-            var fichier = new WintrustFileInfo {
+            var bestand = new WintrustFileInfo {
                 cbStruct = (uint)Marshal.SizeOf(typeof(WintrustFileInfo)),
                 pcwszFilePath = pad };
             // The file info goes into unmanaged memory because pFile is a pointer. StructureToPtr
             // allocates the path string, and DestroyStructure frees it again.
-            IntPtr fichierPtr = Marshal.AllocHGlobal(Marshal.SizeOf(fichier));
+            IntPtr bestandPtr = Marshal.AllocHGlobal(Marshal.SizeOf(bestand));
             try {
-                Marshal.StructureToPtr(fichier, fichierPtr, false);
+                Marshal.StructureToPtr(bestand, bestandPtr, false);
                 var data = new WintrustData {
                     cbStruct = (uint)Marshal.SizeOf(typeof(WintrustData)),
                     dwUIChoice = UiGeen,
                     fdwRevocationChecks = RevocationGeen,
                     dwUnionChoice = VakBestand,
-                    pFile = fichierPtr,
+                    pFile = bestandPtr,
                     dwStateAction = ActieControleer,
-                    dwProvFlags = KeteningsFlags
+                    dwProvFlags = AlleenCacheUrls
                 };
                 int uitkomst = WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data);
 
@@ -72,8 +72,8 @@ namespace PelraRel {
                 Log.Schrijf("handtekening: " + e.GetType().Name);
                 return false;
             } finally {
-                Marshal.DestroyStructure(fichierPtr, typeof(WintrustFileInfo));
-                Marshal.FreeHGlobal(fichierPtr);
+                Marshal.DestroyStructure(bestandPtr, typeof(WintrustFileInfo));
+                Marshal.FreeHGlobal(bestandPtr);
             }
         }
     }

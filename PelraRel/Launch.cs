@@ -128,7 +128,7 @@ namespace PelraRel
             var tekst = File.ReadAllText(ini);
             // Keeps the file's own line ending, so a file using only "\n" is written back the same
             // way.
-            var nield = tekst.Contains("\r\n") ? "\r\n" : "\n";
+            var regeleinde = tekst.Contains("\r\n") ? "\r\n" : "\n";
             var in_engine = false;
             var bleef = new List<string>();
             foreach (var raw in tekst.Replace("\r\n", "\n").Split('\n'))
@@ -140,7 +140,7 @@ namespace PelraRel
                 if (in_engine && PlekRegel.IsMatch(regel)) continue;
                 bleef.Add(raw);
             }
-            WindowDisplay.Accept(ini, string.Join(nield, bleef));
+            WindowDisplay.Accept(ini, string.Join(regeleinde, bleef));
             return true;
         }
 

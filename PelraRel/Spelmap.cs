@@ -237,11 +237,11 @@ namespace PelraRel {
             try {
                 // If a .verplaatsen marker exists, the folder is allowed even when it is not empty
                 // or already holds an installation.
-                bool mekaar = File.Exists(Path.Combine(doel, ".verplaatsen"));
-                if (Directory.Exists(doel) && !HeeftInstallatie(doel) && !mekaar
+                bool halfVerplaatst = File.Exists(Path.Combine(doel, ".verplaatsen"));
+                if (Directory.Exists(doel) && !HeeftInstallatie(doel) && !halfVerplaatst
                     && Directory.EnumerateFileSystemEntries(doel).Any())
                     return "The folder \"" + doel + "\" already exists and is not empty. Choose another folder.";
-                if (HeeftInstallatie(doel) && !mekaar && HeeftInstallatie(huidig))
+                if (HeeftInstallatie(doel) && !halfVerplaatst && HeeftInstallatie(huidig))
                     return "There is already another Obvetro 4 installation in \"" + doel + "\". Choose another folder.";
             } catch (Exception) { return "You can't install there. Choose a folder you can write to."; }
 

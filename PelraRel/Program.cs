@@ -58,7 +58,7 @@ namespace PelraRel
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Log.Start();
-                ShellIdentityW714.Start(Zelfupdate.Root(), Log.Schrijf, false);
+                ShellIdentity.Start(Zelfupdate.Root(), Log.Schrijf, false);
                 AppDomain.CurrentDomain.UnhandledException += (s, x) => Log.Schrijf("FOUT " + x.ExceptionObject?.ToString());
                 Application.ThreadException += (s, x) => Log.Schrijf("FOUT " + x.Exception?.ToString());
                 Application.Run(new LauncherForm(Config.Laad(), args));

@@ -12,7 +12,7 @@ namespace PelraRel
     /// krijgt hem meteen; de snelkoppelingen naar de stub krijgen hem ook, zodat Windows het
     /// vastgemaakte taakbalkpictogram houdt, welke app-* map er ook draait.
     /// </summary>
-    internal static class ShellIdentityW714
+    internal static class ShellIdentity
     {
         public const string Id = "Obvetro4.Launcher";
 

@@ -127,7 +127,7 @@ namespace PelraRel
             if (inSection) flush();
             // The settings file is written through the same replace-by-temporary-file path as the
             // marker.
-            WindowDisplay.Accept(ini, String.Join(eol, output));
+            Accept(ini, String.Join(eol, output));
         }
 
         // If the client closed during the trial, restore the exact previous display.
@@ -171,20 +171,20 @@ namespace PelraRel
                 // including their original whitespace, are copied as they were.
                 output.Add(inTrial && equal > 0 && trim.Substring(0, equal).Trim().Equals("Pending", StringComparison.OrdinalIgnoreCase) ? "Pending=False" : raw);
             }
-            WindowDisplay.Accept(ini, String.Join(eol, output));
+            Accept(ini, String.Join(eol, output));
         }
 
-        public static void Accept(string marker, string stamp)
+        public static void Accept(string path, string text)
         {
             // A unique temporary name next to the target keeps the final swap on the same volume.
             // Readers therefore see either the old file or the complete new one.
-            string tmp = marker + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            string tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
                 // The text is written as UTF-8 without a byte order mark.
-                File.WriteAllText(tmp, stamp, new UTF8Encoding(false));
-                if (File.Exists(marker)) File.Replace(tmp, marker, null);
-                else File.Move(tmp, marker);
+                File.WriteAllText(tmp, text, new UTF8Encoding(false));
+                if (File.Exists(path)) File.Replace(tmp, path, null);
+                else File.Move(tmp, path);
             }
             finally
             {

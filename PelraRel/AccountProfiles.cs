@@ -137,7 +137,7 @@ namespace PelraRel
             var doc = new Dictionary<string, object> {
                 { "selected", Selected?.Profile ?? "primary" },
                 { "accounts", items.Where(a => a.BoundEmail != null).Select(
-                      a => (object)new Dictionary<string, object> {
+                      a => new Dictionary<string, object> {
                           { "id", a.Profile }, { "email", a.BoundEmail },
                           { "account_id", a.BoundAccountId } }).ToArray() } };
             // Write to the temp file first, so accounts.json is swapped only after the new content

@@ -350,7 +350,7 @@ namespace PelraRel
 
         static string Hash(string email)
         {
-            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var sha = SHA256.Create())
                 return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(email.Trim().ToLowerInvariant()))
                     .Select(x => x.ToString("x2")));
         }
@@ -382,7 +382,7 @@ namespace PelraRel
                 // body; the content is not reused after it has been sent.
                 try { code = await auth.UploadAsync("/api/v1/reports", () => Inhoud(map)); }
                 catch (IOException x) { Weiger(map, x.GetType().Name); continue; }
-                catch (System.UnauthorizedAccessException x) { Weiger(map, x.GetType().Name); continue; }
+                catch (UnauthorizedAccessException x) { Weiger(map, x.GetType().Name); continue; }
                 if (code == 201) { WisMap(map); verzonden++; continue; }
                 // 400 and 413 are final answers from the server; retrying the same package would
                 // fail again.

@@ -67,7 +67,7 @@ namespace PelraRel {
                 // of not being created at all.
                 Directory.CreateDirectory(map, Rechten());
             } catch (Exception e) when (e is UnauthorizedAccessException
-                || e is System.Security.AccessControl.PrivilegeNotHeldException
+                || e is PrivilegeNotHeldException
                 || e is NotSupportedException) {
                 Directory.CreateDirectory(map);
             }

@@ -81,27 +81,23 @@ namespace PelraRel {
             string exe = Path.Combine(map, "MicrosoftEdgeWebview2Setup.exe");
             try {
                 Directory.CreateDirectory(map);
-                bool controleren = true;
-                foreach (string bron in new[] { BootstrapperUrl }) {
-                    using (var http = new HttpClient()) {
-                        http.Timeout = TimeSpan.FromMinutes(3);
-                        http.DefaultRequestHeaders.UserAgent.ParseAdd("PelraRel/1.0");
-                        using (HttpResponseMessage r = await http.GetAsync(bron,
-                                HttpCompletionOption.ResponseHeadersRead)) {
-                            r.EnsureSuccessStatusCode();
-                            long? bytes = r.Content.Headers.ContentLength;
-                            // The size check applies only when a Content-Length is sent. If it is
-                            // missing, the comparison is false and there is no limit.
-                            if (bytes > 64L * 1024 * 1024) throw new InvalidDataException("te groot");
-                            using (FileStream uit = File.Create(exe)) await r.Content.CopyToAsync(uit);
-                        }
+                using (var http = new HttpClient()) {
+                    http.Timeout = TimeSpan.FromMinutes(3);
+                    http.DefaultRequestHeaders.UserAgent.ParseAdd("PelraRel/1.0");
+                    using (HttpResponseMessage r = await http.GetAsync(BootstrapperUrl,
+                            HttpCompletionOption.ResponseHeadersRead)) {
+                        r.EnsureSuccessStatusCode();
+                        long? bytes = r.Content.Headers.ContentLength;
+                        // The size check applies only when a Content-Length is sent. If it is
+                        // missing, the comparison is false and there is no limit.
+                        if (bytes > 64L * 1024 * 1024) throw new InvalidDataException("te groot");
+                        using (FileStream uit = File.Create(exe)) await r.Content.CopyToAsync(uit);
                     }
-                    break;
                 }
 
                 // The file is run only after the signature has been checked and the signer is
                 // Microsoft.
-                if (controleren && !Handtekening.VanMicrosoft(exe)) {
+                if (!Handtekening.VanMicrosoft(exe)) {
                     Log.Schrijf("webview2: installer niet door Microsoft ondertekend, niet uitgevoerd");
                     return false;
                 }

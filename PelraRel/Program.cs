@@ -48,10 +48,10 @@ namespace PelraRel
                 for (var t = 0; File.Exists(lockfile) && t < 50; t++) Thread.Sleep(200);
             }
 
-            using (var mutex = new Mutex(true, "Local\\" + Naam, out var klik))
+            using (var mutex = new Mutex(true, "Local\\" + Naam, out var nieuw))
             {
                 // Another launcher already holds the name: bring that one to the front and exit.
-                if (!klik) { Native.ToonBestaand(); return 0; }
+                if (!nieuw) { Native.ToonBestaand(); return 0; }
                 // Stored so LaatMutexLos can release the mutex before a restart. The using block
                 // disposes it when Run returns.
                 enige = mutex;

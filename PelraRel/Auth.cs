@@ -668,9 +668,7 @@ sealed class Auth {
 
     async Task HaalMeAsync() {
         try {
-            var r = await ApiAsync(HttpMethod.Get, "/api/v1/me");
-            int code = r.Item1;
-            var v = r.Item2;
+            var (code, v) = await ApiAsync(HttpMethod.Get, "/api/v1/me");
             if (code == 200 && v != null) {
                 var em = v["email"] as string;
                 string aid = null;
